@@ -93,9 +93,14 @@ namespace UMono.Tests
         [Fact]
         public void MissingOrEmptyResourceAndMissingAnimator()
         {
+            var warnings = new StringWriter();
+            System.Console.SetError(warnings);
             Animator missing = Start(new Animator(), "Chars/Nobody", "Chars/NobodyAvatar").animator;
+            System.Console.SetError(new StreamWriter(System.Console.OpenStandardError()) { AutoFlush = true });
             Assert.Null(missing.runtimeAnimatorController);
             Assert.Null(missing.avatar);
+            Assert.Contains("Failed to load controller: Chars/Nobody_Android", warnings.ToString());
+            Assert.Contains("Failed to load avatar: Chars/NobodyAvatar_Android", warnings.ToString());
 
             var controller = new RuntimeAnimatorController();
             var avatar = new Avatar();
