@@ -93,10 +93,11 @@ namespace UMono.Tests
         [Fact]
         public void MissingOrEmptyResourceAndMissingAnimator()
         {
+            TextWriter standardError = System.Console.Error;
             var warnings = new StringWriter();
             System.Console.SetError(warnings);
             Animator missing = Start(new Animator(), "Chars/Nobody", "Chars/NobodyAvatar").animator;
-            System.Console.SetError(new StreamWriter(System.Console.OpenStandardError()) { AutoFlush = true });
+            System.Console.SetError(standardError);
             Assert.Null(missing.runtimeAnimatorController);
             Assert.Null(missing.avatar);
             Assert.Contains("Failed to load controller: Chars/Nobody_Android", warnings.ToString());
