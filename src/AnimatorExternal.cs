@@ -52,6 +52,11 @@ namespace UMono
         // reference count of shared avatars and controllers
         private static Dictionary<string, int> CountMap = new Dictionary<string, int>();
 
+        // CleanAll starts a new round. A character's shared loads count only in the round in which
+        // Awake made them; -1 means Awake loaded nothing.
+        private static int CleanRound = 0;
+        private int loadRound = -1;
+
         /// <summary>
         /// This runs when the component is created, so the controller and avatar are assigned
         /// before other scripts use the animator.
@@ -61,6 +66,8 @@ namespace UMono
             // Without an animator, nothing is loaded or counted.
             if (animator != null)
             {
+                loadRound = CleanRound;
+
                 // An empty resource path means no controller is loaded, and the animator keeps its
                 // own.
                 if (!string.IsNullOrEmpty(controllerRes))
@@ -93,9 +100,9 @@ namespace UMono
             {
                 string path = GetControllerPath();
 
-                // Counts change only for paths still in the share map, which mirrors the shared
-                // load done in Awake.
-                if (shareController && ControllerShareMap.ContainsKey(path))
+                // Counts change only for paths still in the share map and loaded in this round, which
+                // mirrors the shared load done in Awake.
+                if (shareController && loadRound == CleanRound && ControllerShareMap.ContainsKey(path))
                 {
                     CountMap[path]--;
 
@@ -113,7 +120,7 @@ namespace UMono
             {
                 string path = GetAvatarPath();
 
-                if (shareAvatar && AvatarShareMap.ContainsKey(path))
+                if (shareAvatar && loadRound == CleanRound && AvatarShareMap.ContainsKey(path))
                 {
                     CountMap[path]--;
 
@@ -226,14 +233,15 @@ namespace UMono
         }
 
         /// <summary>
-        /// This drops every cached entry and count. A later OnDestroy then finds no key and changes
-        /// nothing.
+        /// This drops every cached entry and count. A later OnDestroy of a character loaded before it
+        /// changes nothing.
         /// </summary>
         public static void CleanAll()
         {
 			ControllerShareMap.Clear();
 			CountMap.Clear();
 			AvatarShareMap.Clear();
+			CleanRound++;
         }
     }
 }
