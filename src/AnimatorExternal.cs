@@ -53,7 +53,7 @@ namespace UMono
         private static Dictionary<string, int> CountMap = new Dictionary<string, int>();
 
         // CleanAll starts a new round. A character's shared loads count only in the round in which
-        // Awake made them; -1 means Awake loaded nothing.
+        // Awake made them; -1 means Awake had no animator and counted nothing.
         private static int CleanRound = 0;
         private int loadRound = -1;
 
